@@ -1,0 +1,3 @@
+namespace Vector.CANoe.LIN.DisturbanceBlock
+{
+}
