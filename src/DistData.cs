@@ -1,5 +1,4 @@
 using System;
-using Vector.CANalyzer.BasicTypes;
 using Vector.CANalyzer.Serialization;
 
 namespace Vector.CANoe.LIN.DisturbanceBlock

@@ -278,7 +278,7 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
             entry.UpdateDistByteByInputText(STR_value);
             // A new disturbance byte needs the matching header or response byte value reset, and
             // inter-byte disturbances need their own setup.
-            if (entry.DistType == DistEntryType.MasterDisturbance)
+            if (entry.DistType == DistEntryType.HeaderDisturbance)
             {
               entry.InitializeHeaderByteValue();
             }
@@ -894,8 +894,8 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
       {
         cellDistAfterHeader.Value = entry.GetDistAfterHeaderAsStr();
 
-        // Master disturbances show the trigger frame but the user cannot change it.
-        if (entry.DistType == DistEntryType.MasterDisturbance)
+        // Header disturbances show the trigger frame but the user cannot change it.
+        if (entry.DistType == DistEntryType.HeaderDisturbance)
         {
           cellDistAfterHeader.Style.BackColor = System.Drawing.SystemColors.ControlLight;
           cellDistAfterHeader.ReadOnly = true;
@@ -1046,9 +1046,9 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
       ApplicationData appData = mMainForm.HostDistData.AppData;
       String defaultString = null;
 
-      if (entry.DistType == DistEntryType.MasterDisturbance)
+      if (entry.DistType == DistEntryType.HeaderDisturbance)
       {
-        // Only master disturbances offer the "any" choice for the trigger frame.
+        // Only header disturbances offer the "any" choice for the trigger frame.
         distAfterHeaderCell.Items.Add(entry.DistBlockHost.AnyString);
       }
 
