@@ -25,8 +25,8 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
     /// </summary>
     private bool mIsDataProcessing = false;
     /// <summary>
-    /// Set only by the Delete-key confirmation in ProcessDataGridViewKey; OnUserDeletingRow cancels
-    /// every row deletion while it is false.
+    /// Nothing sets it: the Delete key removes rows through OnDelete_Click, so OnUserDeletingRow
+    /// cancels every other row deletion.
     /// </summary>
     private bool mRowsDeletionConfirmed = false;
     /// <summary>
@@ -463,11 +463,11 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
         {
           return true;
         }
-        // The answer is stored for OnUserDeletingRow, which the base key handling calls next for
-        // each selected row.
-        mRowsDeletionConfirmed = (MessageBox.Show(Strings.STR_ENTRY_DEL_CONFIRM,
-          Strings.STR_WINDOW_TITLE,
-          MessageBoxButtons.YesNo) == DialogResult.Yes);
+        // Mono's base key handling removes the selected rows without raising UserDeletingRow and
+        // UserDeletedRow, so the rows and their entries are removed here, after the confirmation
+        // that the Remove command asks for.
+        OnDelete_Click();
+        return true;
       }
 
       return base.ProcessDataGridViewKey(e);

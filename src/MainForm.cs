@@ -37,14 +37,6 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
             InitializeComponent();
 
             mEntriesGrid.Initialize(this);
-            int currentEntryIndex = (int)data.CurrentEntryIndex;
-            mEntriesGrid.ShowData(data);
-            if (currentEntryIndex < mEntriesGrid.Rows.Count)
-            {
-                mEntriesGrid.CurrentCell = mEntriesGrid.Rows[currentEntryIndex].Cells[(int)ColumnsEntries.colExecutions];
-            }
-            OnActiveEntryChanged();
-
             if (data.AppData.IsNoConfigurationAllowed)
             {
                 mEntriesGrid.RestrictForLimitedVersions();
@@ -56,6 +48,22 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
                 mMoveDownButton.Enabled = false;
                 mBusPanel.Enabled = false;
             }
+        }
+
+        /// <summary>
+        /// The rows are filled once the grid's handle exists, which moves the current cell to the
+        /// first row; then the entry that was current when the data was saved becomes current again.
+        /// </summary>
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            int currentEntryIndex = (int)mHostDistData.CurrentEntryIndex;
+            mEntriesGrid.ShowData(mHostDistData);
+            if (currentEntryIndex < mEntriesGrid.Rows.Count)
+            {
+                mEntriesGrid.CurrentCell = mEntriesGrid.Rows[currentEntryIndex].Cells[(int)ColumnsEntries.colExecutions];
+            }
+            OnActiveEntryChanged();
         }
 
         internal string GetControlInstanceTitle()

@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Vector.CANalyzer.DatabaseUtils;
+using Vector.CANalyzer.Serialization;
 using Vector.CANoe;
 using Vector.CANoe.Simulation;
 using Vector.COMdbLib;
@@ -69,9 +71,82 @@ namespace Vector.CANoe.LIN.DisturbanceBlock.Tests
             return null;
         }
 
+        internal string[] Texts(DistEntryData entry)
+        {
+            return Row(entry).Cells.Cast<DataGridViewCell>().Select(cell => Convert.ToString(cell.Value)).ToArray();
+        }
+
         internal string Cell(DistEntryData entry, ColumnsEntries column)
         {
             return Convert.ToString(Row(entry).Cells[(int)column].Value);
+        }
+
+        /// <summary>
+        /// Writes a cell as a committed edit does.
+        /// </summary>
+        internal void Edit(DistEntryData entry, ColumnsEntries column, string text)
+        {
+            Row(entry).Cells[(int)column].Value = text;
+        }
+
+        internal string[] Items(DistEntryData entry, ColumnsEntries column)
+        {
+            return ((DataGridViewComboBoxCell)Row(entry).Cells[(int)column]).Items.Cast<string>().ToArray();
+        }
+
+        internal DataGridViewDisableButtonCell Action(DistEntryData entry)
+        {
+            return (DataGridViewDisableButtonCell)Row(entry).Cells[(int)ColumnsEntries.colAction];
+        }
+
+        internal void ClickAction(DistEntryData entry)
+        {
+            Raise(Grid, "OnCellContentClick", new DataGridViewCellEventArgs((int)ColumnsEntries.colAction, Row(entry).Index));
+        }
+
+        internal static void Click(BitsDataGrid grid, int bit, MouseButtons button)
+        {
+            Raise(grid, "OnCellMouseClick", new DataGridViewCellMouseEventArgs(bit, 0, 0, 0, new MouseEventArgs(button, 1, 0, 0, 0)));
+        }
+
+        internal static ContextMenuStrip BitsMenu(BitsDataGrid grid)
+        {
+            return (ContextMenuStrip)typeof(BitsDataGrid).GetField("mBitsContextMenuStrip", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(grid);
+        }
+
+        /// <summary>
+        /// Answers the next message box that opens.
+        /// </summary>
+        internal static void Answer(DialogResult answer)
+        {
+            Timer timer = new Timer { Interval = 50 };
+            timer.Tick += delegate
+            {
+                foreach (Form form in Application.OpenForms)
+                {
+                    if (form.Modal)
+                    {
+                        timer.Dispose();
+                        form.DialogResult = answer;
+                        return;
+                    }
+                }
+            };
+            timer.Start();
+        }
+
+        internal byte[] SaveConfiguration(SerializationVersion target)
+        {
+            using (MemoryStream stream = new MemoryStream())
+            {
+                Block.Save(stream, target);
+                return stream.ToArray();
+            }
+        }
+
+        internal void LoadConfiguration(byte[] configuration)
+        {
+            Block.Load(new MemoryStream(configuration));
         }
 
         internal void Select(DistEntryData entry)
