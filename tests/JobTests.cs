@@ -264,6 +264,8 @@ namespace Vector.CANoe.LIN.DisturbanceBlock.Tests
             using (TestHost t = new TestHost())
             {
                 t.Start();
+                int modified = 0;
+                t.Block.DataModified += delegate { modified++; };
                 t.Add(DistEntryType.HeaderDisturbance);
                 TestHost.Click(t.Form.mInterByteGrid, 0, MouseButtons.Left);
                 DistEntryData response = t.Add(DistEntryType.ResponseDisturbance);
@@ -275,7 +277,8 @@ namespace Vector.CANoe.LIN.DisturbanceBlock.Tests
                 DistEntryData bus = t.Add(DistEntryType.BusDisturbance);
                 t.Form.mBusPermanent.Checked = false;
                 t.Form.mBusLength.Value = 7;
-                configuration = t.SaveConfiguration(SerializationVersion.MakeVersion(4, 9, 0));
+                Assert.True(modified >= 7);
+                configuration = t.SaveConfiguration(Current);
                 texts = t.Data.Entries.Select(t.Texts).ToArray();
             }
 
