@@ -116,7 +116,14 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
             mData = data;
             mData.AppData.UpdateChannelsData();
             mData.ResolveBlockDataSymbolically();
-            mData.DataModified += delegate { EventHandler handler = DataModified; if (handler != null) handler(this, EventArgs.Empty); };
+            mData.DataModified += delegate
+            {
+                EventHandler handler = DataModified;
+                if (handler != null)
+                {
+                    handler(this, EventArgs.Empty);
+                }
+            };
             mMainForm = new MainForm(mData);
             mMainForm.Show();
         }

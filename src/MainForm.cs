@@ -80,8 +80,8 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
             DistDataFrame frame = (entry == null) ? null : entry.DisturbanceData as DistDataFrame;
             DistDataBus bus = (entry == null) ? null : entry.DisturbanceData as DistDataBus;
 
-            ShowBits(mDataByteGrid, (frame == null) ? null : frame.NormalBytes[0], frame == null ? 0 : frame.NormalBytes[0].BitStates.Length);
-            ShowBits(mInterByteGrid, (frame == null) ? null : frame.InterBytes[0], frame == null ? 0 : frame.InterBytes[0].Length);
+            ShowBits(mDataByteGrid, (frame == null) ? null : frame.NormalBytes[0]);
+            ShowBits(mInterByteGrid, (frame == null) ? null : frame.InterBytes[0]);
 
             mBusPanel.Visible = (bus != null);
             if (bus != null)
@@ -110,7 +110,7 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
             // no key acts on its release
         }
 
-        private static void ShowBits(BitsDataGrid grid, IBitsArray bits, int bitsCount)
+        private static void ShowBits(BitsDataGrid grid, IBitsArray bits)
         {
             grid.Visible = (bits != null);
             if (bits == null)
@@ -124,6 +124,9 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
                 grid.Tag = bits;
                 grid.Rows.Clear();
                 grid.Columns.Clear();
+                // an interbyte space shows only the bits of its length
+                InterByte interByte = bits as InterByte;
+                int bitsCount = (interByte != null) ? interByte.Length : bits.BitStates.Length;
                 for (int i = 0; i < bitsCount; i++)
                 {
                     DataGridViewColumn column = grid.Columns[grid.Columns.Add("bit" + i, bits.GetBitTitle(i))];
