@@ -234,7 +234,7 @@ namespace Vector.CANoe.LIN.DisturbanceBlock.Tests
                 t.Edit(t.Add(DistEntryType.BusDisturbance), ColumnsEntries.colChannel, "LIN 2 (Comfort)");
 
                 t.Block.OnMeasurementStart();
-                Assert.Single(t.Output.Split('\n').Where(line => line.StartsWith("Write window: ")));
+                Assert.Single(t.Output.Split('\n'), line => line.StartsWith("Write window: "));
                 Assert.Equal(Strings.STR_ACT_TOOLTIP_HARDWARE_NOT_SUITED, t.Action(entry).ToolTipText);
             }
         }
