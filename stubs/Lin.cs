@@ -86,7 +86,7 @@ namespace Vector.CANalyzer.LIN
 
         /// <summary>
         /// Disturbs the bits of one header or response byte (bit masks: the byte's start, data and
-        /// stop bits from bit 0, the interbyte space after it from bit 10).
+        /// stop bits from bit 0, the interbyte space next to it from bit 10).
         /// </summary>
         public void SetFrameDisturbance(ushort channel, byte frameId, byte byteIndex, bool interByteSpace, uint dominantMask, uint recessiveMask, uint executions)
         {
