@@ -85,10 +85,20 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
         }
 
         /// <summary>
+        /// A disturbance is running on the channel; no entry may be activated there until it ends.
+        /// </summary>
+        public void OnDisturbanceStarted(int channel)
+        {
+            SetActiveDisturbance(channel, true);
+            mMainForm.mEntriesGrid.InvalidateActionColumn();
+        }
+
+        /// <summary>
         /// A disturbance on the channel ended by itself.
         /// </summary>
         public void OnDisturbanceFinished(int channel)
         {
+            SetActiveDisturbance(channel, false);
             mData.OnDisturbanceFinished(channel);
             mData.RuntimeStateChanged();
         }
@@ -109,6 +119,15 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
                 mData.ResolveBlockDataSymbolically();
             }
             mMainForm.mEntriesGrid.OnCANwinEvent(eventType);
+        }
+
+        private void SetActiveDisturbance(int channel, bool active)
+        {
+            ChannelData channelData = mData.AppData.GetChannelData(channel);
+            if (channelData != null)
+            {
+                channelData.ActiveDisturbance = active;
+            }
         }
 
         private void SetData(DisturbanceBlockData data)

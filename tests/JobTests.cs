@@ -246,7 +246,16 @@ namespace Vector.CANoe.LIN.DisturbanceBlock.Tests
             {
                 t.Start();
                 DistEntryData entry = t.Add(DistEntryType.BusDisturbance);
+                DistEntryData other = t.Add(DistEntryType.BusDisturbance);
+                t.Edit(other, ColumnsEntries.colChannel, "LIN 2 (Comfort)");
                 t.Block.OnMeasurementStart();
+                t.Block.OnDisturbanceStarted(1);
+                Assert.False(t.Action(entry).Enabled);
+                Assert.Equal(Strings.STR_ACT_TOOLTIP_ONLY_ONE_DISTURBANCE_PER_CHAN, t.Action(entry).ToolTipText);
+                Assert.True(t.Action(other).Enabled);
+                t.Block.OnDisturbanceFinished(1);
+                Assert.True(t.Action(entry).Enabled);
+
                 t.ClickAction(entry);
                 Assert.Contains("StartDisturbance channel=1 length=4294967295 level=0", t.Output);
 
