@@ -28,7 +28,7 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
             this.InitializeComponent();
 
             // Preparation of context menu
-            mBitsContextMenuStrip = new ContextMenuStrip();
+            mBitsContextMenuStrip = new ContextMenuStrip(this.components);
             mBitsContextMenuStrip.Items.Add(Strings.STR_SET_DOMINANT);
             mBitsContextMenuStrip.Items.Add(Strings.STR_SET_RECESSIVE);
             mBitsContextMenuStrip.Items.Add(Strings.STR_SET_NO_DISTURBANCE);
@@ -98,7 +98,7 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
             IBitsArray bitsArray = this.Tag as IBitsArray;
 
             // get values and validate touched bit offset
-            if (mIsNoConfigurationAllowed || bitsArray == null || rowIndex != 0 || columnIndex < 0 || columnIndex >= bitsArray.BitStates.Length || columnIndex >= bitsArray.BitValues.Length)
+            if (mIsNoConfigurationAllowed || bitsArray == null || bitsArray.IsUndisturbable || rowIndex != 0 || columnIndex < 0 || columnIndex >= bitsArray.BitStates.Length || columnIndex >= bitsArray.BitValues.Length)
             {
                 return; // Nothing to do
             }
@@ -115,9 +115,9 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
             }
             else // all other bits
             {
-                // Stop bits may only be forced dominant, matching the context menu, which hides
-                // the recessive item for stop bits.
-                if (bitsArray.IsDataStopBit(columnIndex) == false)
+                // Stop bits and InterByte fields may only be forced dominant, matching the context
+                // menu, which hides the recessive item for them.
+                if (bitsArray.IsDataStopBit(columnIndex) == false && !(bitsArray is InterByte))
                 {
                     // A clear bit (value 0) can only be disturbed upward, so it gets
                     // MakeRecissive; a set bit gets MakeDominant. A second click always returns

@@ -92,14 +92,13 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
     {
       get
       {
-        // The getter returns the inverse of mActivate: mActivate true means the next action is
-        // Activate, so the entry reads as not activated. The setter stores the value uninverted,
-        // so setting Activated = true marks the entry as ready to activate, i.e. not running.
+        // Activated is the inverse of mActivate: mActivate true means the next action is
+        // Activate, so the entry reads as not activated.
         return !mActivate;
       }
       set
       {
-        mActivate = value;
+        mActivate = !value;
       }
     }
 

@@ -166,7 +166,7 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
             {
                 if (data.Activated && data.ChannelIndex == channel)
                 {
-                    data.Activated = true;
+                    data.Activated = false;
                 }
             }
         }

@@ -534,7 +534,10 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
     {
       foreach (DataGridViewRow row in this.Rows)
       {
-        InvalidateActionColumn(row);
+        if (!row.IsNewRow)
+        {
+          InvalidateActionColumn(row);
+        }
       }
     }
 
@@ -825,7 +828,11 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
     {
       foreach (DataGridViewRow row in Rows)
       {
-        InvalidateData(row);
+        // The new-row placeholder has no entry to show.
+        if (!row.IsNewRow)
+        {
+          InvalidateData(row);
+        }
       }
     }
 
@@ -970,7 +977,10 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
     {
       foreach (DataGridViewRow row in this.Rows)
       {
-        InvalidateActionColumn(row);
+        if (!row.IsNewRow)
+        {
+          InvalidateActionColumn(row);
+        }
       }
     }
 

@@ -115,6 +115,13 @@ namespace Vector.CANoe.LIN.DisturbanceBlock.Tests
                 TestHost.Click(t.Form.mInterByteGrid, 4, MouseButtons.Right);
                 Assert.False(TestHost.BitsMenu(t.Form.mInterByteGrid).Items[1].Available);
                 TestHost.BitsMenu(t.Form.mInterByteGrid).Close();
+
+                frame.InterBytes[0].BitValues[2] = 0;
+                TestHost.Click(t.Form.mInterByteGrid, 2, MouseButtons.Left);
+                Assert.Equal(BitState.MakeDominant, frame.InterBytes[0].BitStates[2]);
+                frame.NormalBytes[0].IsUndisturbable = true;
+                TestHost.Click(dataByte, 4, MouseButtons.Left);
+                Assert.Equal(BitState.Ignore, frame.NormalBytes[0].BitStates[4]);
             }
         }
 
