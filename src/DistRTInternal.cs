@@ -1,3 +1,0 @@
-namespace Vector.CANoe.LIN.DisturbanceBlock
-{
-}
