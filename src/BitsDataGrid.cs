@@ -109,7 +109,7 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
             {
                 if (bitsArray.IsDataStartBit(columnIndex) == false)
                 {
-                    // Toogle current bit
+                    // Toggle current bit
                     bitsArray.BitStates[columnIndex] = (bitsArray.BitStates[columnIndex] == BitState.Ignore) ? BitState.MakeDominant : BitState.Ignore;
                 }
             }
@@ -123,12 +123,12 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
                     // MakeRecissive; a set bit gets MakeDominant. A second click always returns
                     // the bit to Ignore.
                     BitState invertedState = (bitsArray.BitValues[columnIndex] == 0) ? BitState.MakeRecissive : BitState.MakeDominant;
-                    // Toogle current bit
+                    // Toggle current bit
                     bitsArray.BitStates[columnIndex] = (bitsArray.BitStates[columnIndex] == BitState.Ignore) ? invertedState : BitState.Ignore;
                 }
                 else
                 {
-                    // Toogle current bit
+                    // Toggle current bit
                     bitsArray.BitStates[columnIndex] = (bitsArray.BitStates[columnIndex] == BitState.Ignore) ? BitState.MakeDominant : BitState.Ignore;
                 }
             }

@@ -633,7 +633,7 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
 
     // Some XL LIN devices require the pid to be disturbed on correct value byte
     // This method will make the byte value if it's not yet done
-    public void InitializeResponesByteValue()
+    public void InitializeResponseByteValue()
     {
         // check if this is a response disturbance   
         if (DistType != DistEntryType.ResponseDisturbance)
@@ -686,13 +686,13 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
         return 0xff; 
       }
 
-      Byte[] propperFrameData = new Byte[8];
-      FillInitialDatafield(frame, propperFrameData, cd.BaseProtocolversion);    // compute signal and enumeration data bytes
-      Byte Checksum = linNetworkInfo.GetChecksumValue((byte)frame.ID, (ushort)frame.Size, frame.CSModel, new ReadOnlyCollection<Byte>(propperFrameData));
+      Byte[] properFrameData = new Byte[8];
+      FillInitialDatafield(frame, properFrameData, cd.BaseProtocolversion);    // compute signal and enumeration data bytes
+      Byte Checksum = linNetworkInfo.GetChecksumValue((byte)frame.ID, (ushort)frame.Size, frame.CSModel, new ReadOnlyCollection<Byte>(properFrameData));
         
       // An index equal to the frame size selects the checksum; for example size 4 and index 4
       // returns the checksum, otherwise the data byte.
-      return (index == frame.Size) ? Checksum : propperFrameData[index];        
+      return (index == frame.Size) ? Checksum : properFrameData[index];        
     }
 
     const Byte UnusedDataByteValue = 0xff;

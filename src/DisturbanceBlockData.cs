@@ -130,7 +130,7 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
             mAppData.SetApplicationObject(appObject, dbLibMan, this);
         }
 
-        #region [DataMondification]
+        #region [DataModification]
 
         public event EventHandler DataModified;
         public void SetDirtyFlag()

@@ -274,8 +274,8 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
 
         case ColumnsEntries.colDistByte:
           {
-            string STR_value = this.Rows[e.RowIndex].Cells[e.ColumnIndex].Value.ToString();
-            entry.UpdateDistByteByInputText(STR_value);
+            string cellText = this.Rows[e.RowIndex].Cells[e.ColumnIndex].Value.ToString();
+            entry.UpdateDistByteByInputText(cellText);
             // A new disturbance byte needs the matching header or response byte value reset, and
             // inter-byte disturbances need their own setup.
             if (entry.DistType == DistEntryType.HeaderDisturbance)
@@ -284,7 +284,7 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
             }
             else if (entry.DistType == DistEntryType.ResponseDisturbance)
             {
-              entry.InitializeResponesByteValue();
+              entry.InitializeResponseByteValue();
             }
 
             if (entry.IsInterByteDisturbance())
@@ -299,11 +299,11 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
 
         case ColumnsEntries.colDistAfterHeader:
           {
-            string STR_value = this.Rows[e.RowIndex].Cells[e.ColumnIndex].Value.ToString();
+            string cellText = this.Rows[e.RowIndex].Cells[e.ColumnIndex].Value.ToString();
             // A different trigger frame changes the response bytes, so the byte list is rebuilt
             // along with the frame list.
-            entry.UpdateDistAfterIdByInputText(STR_value);
-            entry.InitializeResponesByteValue();
+            entry.UpdateDistAfterIdByInputText(cellText);
+            entry.InitializeResponseByteValue();
             FillDistAfterHeaderComboBox((DataGridViewComboBoxCell)this.Rows[e.RowIndex].Cells[e.ColumnIndex], entry);
             FillDistByteComboBox((DataGridViewComboBoxCell)this.Rows[e.RowIndex].Cells[(int)ColumnsEntries.colDistByte], entry);
           }
@@ -505,11 +505,11 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
       }
 
       prevCell = CurrentCell;
-      bool isDialogKeyProccessedByBase = base.ProcessDialogKey(keyData);
+      bool isDialogKeyProcessedByBase = base.ProcessDialogKey(keyData);
       // The current cell is restored after the base handling too, so dialog keys never move it.
       CurrentCell = prevCell;
       mIgnoreCurrentCellChange = false;
-      return isDialogKeyProccessedByBase;      
+      return isDialogKeyProcessedByBase;      
     }
 
     protected override void OnKeyDown(KeyEventArgs e)
@@ -995,9 +995,9 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
         where r.Tag is DistEntryData
         select r.Tag as DistEntryData into e
         group e by e.ChannelIndex;
-      foreach (IGrouping<int, DistEntryData> formattedDesc in groupedEntries)
+      foreach (IGrouping<int, DistEntryData> channelEntries in groupedEntries)
       {
-        ChannelData chData = mData.AppData.GetChannelData(formattedDesc.Key);
+        ChannelData chData = mData.AppData.GetChannelData(channelEntries.Key);
         if (null != chData && !chData.IsDisturbanceSupportedByHardware)
         {
           mData.AppData.AppObject.WriteWindow.Write(
@@ -1006,7 +1006,7 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
                                   Vector.CANalyzer.IWriteWindow.ESeverity.eExclamantion,
                                   Strings.STR_WRITE_UNSUPPORTED_HARDWARE,
                                   mMainForm.GetControlInstanceTitle(),
-                                  formattedDesc.Key);
+                                  channelEntries.Key);
         }
       }
     }
