@@ -256,7 +256,7 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
         public int GetFrameLength(int id, int channelIndex)
         {
             // This is the default length when the channel or the frame is unknown.
-            int len = (int)8;
+            int len = 8;
 
             if ((channelIndex > 0) && (channelIndex <= mChannels.Count) && (mChannels[channelIndex - 1] != null))
             {
@@ -272,7 +272,7 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
 
         public static bool IsIdValid(int id)
         {
-            return ((id >= 0x00) && (id <= 0x3F));
+            return ((id >= 0x00) && (id <= ChannelData.kMaxFrameId));
         }
 
         public string GetDistAfterHeaderAsStr(string distAfterIdFrameName, uint distAfterId, DistEntryType distType)
@@ -367,10 +367,8 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
 
         public void ShowHelp(OnlineHelpPage helpPage)
         {
-            OnlineHelpPage helpTopic = helpPage;
-
             // now show online help topic
-            switch (helpTopic)
+            switch (helpPage)
             {
                 case OnlineHelpPage.Main:
                     // These are numeric topic ids. Unknown pages fall back to the main topic.

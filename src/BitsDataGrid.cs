@@ -279,7 +279,7 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
                 this.mBitsContextMenuStrip.Items[1].Visible = true;
                 // Stop bits and InterByte fields only allow dominant, so the recessive item is
                 // both disabled and hidden.
-                if (bitsArray.IsDataStopBit(e.ColumnIndex) || (bitsArray is Vector.CANoe.LIN.DisturbanceBlock.InterByte)) // IntuitiveProgramming False Positive
+                if (bitsArray.IsDataStopBit(e.ColumnIndex) || (bitsArray is InterByte))
                 {
                     // recessive not allowed
                     this.mBitsContextMenuStrip.Items[1].Enabled = false;

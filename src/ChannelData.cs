@@ -275,7 +275,7 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
             }
 
             byte pid = (byte)frameId;
-            byte parity = (byte)FrameId2ParityAsMSB((byte)frameId);
+            byte parity = (byte)FrameId2ParityAsMSB(frameId);
             parity |= pid;
             return parity;
         }

@@ -70,8 +70,7 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
 
         public object Clone()
         {
-            NormalByte lThis = new NormalByte(this);
-            return lThis;
+            return new NormalByte(this);
         }
 
         #endregion
@@ -373,8 +372,7 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
 
         public object Clone()
         {
-            InterByte lThis = new InterByte(this);
-            return lThis;
+            return new InterByte(this);
         }
 
         #endregion

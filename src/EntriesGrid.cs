@@ -107,8 +107,8 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
         {
           ClearSelection();
           Rows[e.RowIndex].Selected = true;
-          // Column 2 is used as the current cell so that CurrentRow follows the clicked row.
-          CurrentCell = Rows[e.RowIndex].Cells[2];
+          // The executions cell is made current so that CurrentRow follows the clicked row.
+          CurrentCell = Rows[e.RowIndex].Cells[(int)ColumnsEntries.colExecutions];
         }
 
         // The menu is not shown for the new-row placeholder, which has no entry to remove.
@@ -954,9 +954,9 @@ namespace Vector.CANoe.LIN.DisturbanceBlock
         throw new InvalidOperationException(NotLocalized.STR_ROW_CONTAINS_NO_DATA);
       }
 
-      // Column 1 must be a DataGridViewDisableButtonCell; its text, enabled state and tooltip all
-      // come from the entry.
-      DataGridViewDisableButtonCell cellAction = row.Cells[1] as DataGridViewDisableButtonCell;
+      // The action cell must be a DataGridViewDisableButtonCell; its text, enabled state and
+      // tooltip all come from the entry.
+      DataGridViewDisableButtonCell cellAction = row.Cells[(int)ColumnsEntries.colAction] as DataGridViewDisableButtonCell;
       if (cellAction == null)
       {
         throw new InvalidOperationException("Substituted DataGridViewDisableButtonCell expected");
